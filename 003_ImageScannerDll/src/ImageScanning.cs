@@ -548,6 +548,7 @@ namespace ImageScannerDll
             {
                 case "MD5":
                     return MD5.Create(); // MD5.
+                case "SH1":
                 case "SHA1":
                     return SHA1.Create(); // SHA-1.
                 case "SHA256":
@@ -555,8 +556,8 @@ namespace ImageScannerDll
                 case "SHA512":
                     return SHA512.Create(); // SHA-2 512.
                 default:
-                    // HashMethod must be MD5, SHA1, SHA256 or SHA512 in any letter case. Any other
-                    // value throws.
+                    // HashMethod must be MD5, SH1 (as /H and /HM give it) or SHA1, SHA256 or SHA512
+                    // in any letter case. Any other value throws.
                     throw new ArgumentOutOfRangeException(nameof(HashAlgorithmName), $"Don't know how to create a '{HashAlgorithmName}' hash.");
             }
         }

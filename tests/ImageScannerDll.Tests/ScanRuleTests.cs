@@ -75,6 +75,16 @@ namespace ImageScannerDll.Tests
         }
 
         [Fact]
+        public void HashCheckSH1_StoresSha1Hashes()
+        {
+            string file = company.Image("A100.png");
+            Scan("/H:SH1");
+            var expected = SHA1.Create().ComputeHash(File.ReadAllBytes(file));
+            Assert.Equal(new short[] { 0, 10 }, Slots(1));
+            Assert.All(company.Pictures(1).Values, p => Assert.Equal(expected, p[2]));
+        }
+
+        [Fact]
         public void Upsize_RebuildsStoredPicturesSmallerThanNowRequired()
         {
             company.Image("A100.png");
