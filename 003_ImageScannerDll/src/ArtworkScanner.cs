@@ -203,7 +203,7 @@ namespace ImageScannerDll
 
                 logger.Trace(string.Format("LoadImage {0} {1}", Artwork, uid));
                 var modDate = FI.LastWriteTime;
-                var timestamp = new DateTime(1900, 1, 1);
+                var timestamp = filedate;
 
 
                 var LX = _isparams.LargeWidth;

@@ -87,5 +87,21 @@ namespace ImageScannerDll.Tests
             Assert.Equal(File.GetLastWriteTime(file), (DateTime)row[1], TimeSpan.FromMilliseconds(5));
             Assert.Equal(file, row[2]);
         }
+
+        [Fact]
+        public void Artwork_SkipsUnchangedFilesAndUpdatesNewerOnes()
+        {
+            company.Exec("INSERT INTO dbo.ARTWORK (UID, ARTWORK) VALUES (7, 'ART7')");
+            string file = company.Image("ART7.png");
+            company.Run("/ARTWORK:" + company.Images);
+            company.Exec("UPDATE dbo.ARTWORK SET FILENAME = 'kept'");
+
+            company.Run("/ARTWORK:" + company.Images);
+            Assert.Equal("kept", company.Rows("SELECT FILENAME FROM dbo.ARTWORK")[0][0]);
+
+            File.SetLastWriteTime(file, File.GetLastWriteTime(file).AddHours(2));
+            company.Run("/ARTWORK:" + company.Images);
+            Assert.Equal(file, company.Rows("SELECT FILENAME FROM dbo.ARTWORK")[0][0]);
+        }
     }
 }
