@@ -73,9 +73,10 @@ class Session
                     Send(reply.ToArray());
                 }
             }
-            catch (IOException)
+            catch (Exception e)
             {
-                // The client went away.
+                // The client went away, or sent what the stand-in does not read.
+                if (e is not IOException) Console.Error.WriteLine(e);
             }
         }
     }
@@ -196,7 +197,7 @@ class Session
             }
             if (result.Affected >= 0) reply.Done(done, DONE_MORE | DONE_COUNT, result.Affected);
         }
-        catch (Exception e) when (e is SqliteException || e is NotSupportedException || e is FormatException || e is InvalidOperationException)
+        catch (Exception e)
         {
             reply.Error(e.Message);
             reply.Done(done, DONE_ERROR | DONE_MORE, 0);

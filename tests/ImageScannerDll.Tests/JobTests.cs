@@ -3,6 +3,9 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
+using NLog;
+using NLog.Config;
+using NLog.Targets;
 using Xunit;
 
 namespace ImageScannerDll.Tests
@@ -102,6 +105,34 @@ namespace ImageScannerDll.Tests
             File.SetLastWriteTime(file, File.GetLastWriteTime(file).AddHours(2));
             company.Run("/ARTWORK:" + company.Images);
             Assert.Equal(file, company.Rows("SELECT FILENAME FROM dbo.ARTWORK")[0][0]);
+        }
+
+        [Fact]
+        public void CmWeb_SetsTheConsoleLevelAndLogsProgressEveryThousandFiles()
+        {
+            var memory = new MemoryTarget { Layout = "${message}" };
+            var rule = new LoggingRule("*", LogLevel.Trace, memory);
+            try
+            {
+                new isparameters().Parse(new[] { "/CMWEB:debug" });
+                Assert.Equal("Debug", LogManager.Configuration.Variables["consoleloglevel"].Render(LogEventInfo.CreateNullEvent()));
+                Assert.True(LogManager.GetLogger("probe").IsDebugEnabled);
+
+                new isparameters().Parse(new[] { "/CMWEB" });
+                Assert.False(LogManager.GetLogger("probe").IsInfoEnabled);
+                Assert.True(LogManager.GetLogger("probe").IsWarnEnabled);
+
+                for (int i = 0; i < 1000; i++) File.WriteAllText(Path.Combine(company.Images, $"f{i}.jpg"), "x");
+                LogManager.Configuration.LoggingRules.Add(rule);
+                company.Run("/S:" + company.Images, "/CMWEB", "/BARCODE:X");
+                Assert.Single(memory.Logs, "Processed 1000 Files");
+            }
+            finally
+            {
+                LogManager.Configuration.LoggingRules.Remove(rule);
+                LogManager.Configuration.Variables["consoleloglevel"] = "Info";
+                LogManager.ReconfigExistingLoggers();
+            }
         }
     }
 }

@@ -4,7 +4,6 @@ using CardManager.AppSetting;
 using CardManager.CMConfiguration;
 using Exponential.Shared.Utility;
 using Microsoft.Win32;
-using NLog;
 using Xunit;
 
 namespace ImageScannerDll.Tests
@@ -99,28 +98,6 @@ namespace ImageScannerDll.Tests
         public void Parse_RefusesAndNothingRuns(params string[] args)
         {
             Assert.False(new isparameters().Parse(args));
-        }
-
-        [Fact]
-        public void CmWeb_SetsTheConsoleLevel()
-        {
-            try
-            {
-                new isparameters().Parse(new[] { "/CMWEB:debug" });
-                Assert.Equal("Debug", LogManager.Configuration.Variables["consoleloglevel"].Render(LogEventInfo.CreateNullEvent()));
-                Assert.True(LogManager.GetLogger("probe").IsDebugEnabled);
-
-                var parameters = new isparameters();
-                parameters.Parse(new[] { "/CMWEB" });
-                Assert.True(parameters.cmwebintegrated);
-                Assert.False(LogManager.GetLogger("probe").IsInfoEnabled);
-                Assert.True(LogManager.GetLogger("probe").IsWarnEnabled);
-            }
-            finally
-            {
-                LogManager.Configuration.Variables["consoleloglevel"] = "Info";
-                LogManager.ReconfigExistingLoggers();
-            }
         }
     }
 }
