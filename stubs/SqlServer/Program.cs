@@ -164,7 +164,7 @@ class Session
     void Execute(byte type, byte[] message, TdsWriter reply)
     {
         var reader = new TdsReader(message);
-        reader.Skip((int)reader.UInt()-4); // ALL_HEADERS
+        reader.Skip((int)reader.UInt() - 4); // ALL_HEADERS
         byte done = type == RPC ? (byte)0xFF : (byte)0xFD;
         try
         {
@@ -189,13 +189,16 @@ class Session
                 }
             }
             Result result = database.Run(sql, parameters);
+            // Written aside first, so that a value that fails to convert leaves no half a row.
+            var tokens = new TdsWriter();
             foreach (var set in result.Sets)
             {
-                reply.Columns(set);
-                foreach (var row in set.Rows) reply.Row(set, row);
-                reply.Done(done, DONE_MORE | DONE_COUNT, set.Rows.Count);
+                tokens.Columns(set);
+                foreach (var row in set.Rows) tokens.Row(set, row);
+                tokens.Done(done, DONE_MORE | DONE_COUNT, set.Rows.Count);
             }
-            if (result.Affected >= 0) reply.Done(done, DONE_MORE | DONE_COUNT, result.Affected);
+            if (result.Affected >= 0) tokens.Done(done, DONE_MORE | DONE_COUNT, result.Affected);
+            reply.Bytes(tokens.ToArray());
         }
         catch (Exception e)
         {

@@ -26,10 +26,10 @@ class TdsWriter
     public void Int(int i) => w.Write(i);
     public void UShortBE(ushort v) { w.Write((byte)(v >> 8)); w.Write((byte)v); }
 
-    void BVarChar(string s)
+    static void BVarChar(BinaryWriter b, string s)
     {
-        w.Write((byte)s.Length);
-        w.Write(Encoding.Unicode.GetBytes(s));
+        b.Write((byte)s.Length);
+        b.Write(Encoding.Unicode.GetBytes(s));
     }
 
     /// <summary>Writes a token whose body starts with its 2-byte length.</summary>
@@ -45,8 +45,8 @@ class TdsWriter
     public void EnvChange(byte type, string newValue, string oldValue) => Token(0xE3, b =>
     {
         b.Write(type);
-        b.Write((byte)newValue.Length); b.Write(Encoding.Unicode.GetBytes(newValue));
-        b.Write((byte)oldValue.Length); b.Write(Encoding.Unicode.GetBytes(oldValue));
+        BVarChar(b, newValue);
+        BVarChar(b, oldValue);
     });
 
     public void EnvChangeCollation() => Token(0xE3, b =>
@@ -60,8 +60,7 @@ class TdsWriter
     {
         b.Write((byte)1);
         b.Write(new byte[] { 0x74, 0x00, 0x00, 0x04 }); // TDS 7.4
-        const string name = "SQL Server stand-in";
-        b.Write((byte)name.Length); b.Write(Encoding.Unicode.GetBytes(name));
+        BVarChar(b, "SQL Server stand-in");
         b.Write(new byte[] { 16, 0, 0, 0 });
     });
 
@@ -101,7 +100,7 @@ class TdsWriter
                 case Kind.DateTime: w.Write((byte)0x6F); w.Write((byte)8); break;
                 default: w.Write((byte)0x26); w.Write(IntSize(set.Kinds[i])); break;
             }
-            BVarChar(set.Names[i]);
+            BVarChar(w, set.Names[i]);
         }
     }
 
