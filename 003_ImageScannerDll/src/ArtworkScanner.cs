@@ -285,7 +285,7 @@ namespace ImageScannerDll
                                 graphics.InterpolationMode = InterpolationMode.HighQualityBicubic;
                                 // The white fill stands in for transparent areas of PNG or GIF
                                 // sources, because JPEG has no alpha channel.
-                                var fillBrush = new SolidBrush(Color.White);
+                                using var fillBrush = new SolidBrush(Color.White);
 
                                 graphics.FillRectangle(fillBrush, 0, 0,
                                     bitmap.Width,

@@ -391,7 +391,7 @@ namespace ImageScannerDll
                             if (this.UseParticipant == YesNoEx.No) this.UseParticipant = YesNoEx.Yes;
                             this.ParticipantCode = psplit[1];
                             // /PA counts toward the exclusive limit even when /UP is not X, so /PA
-                            // cannot be combined with any X option.
+                            // cannot be combined with any X option other than /UP:X.
                             exclusiveparams++;
                         }
                         break;
@@ -419,7 +419,8 @@ namespace ImageScannerDll
                 }
             }
             // Checked after the loop so the result does not depend on argument order. A repeated X
-            // on the same switch also counts twice.
+            // on the same switch also counts twice. /PA with /UP:X is one exclusive choice.
+            if (this.UseParticipant == YesNoEx.Exclusive && !String.IsNullOrEmpty(ParticipantCode)) exclusiveparams--;
             if (exclusiveparams > 1)
             {
                 logger.Error("Exclusive parameters can not be used together");

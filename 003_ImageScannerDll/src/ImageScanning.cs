@@ -420,7 +420,7 @@ namespace ImageScannerDll
                     {
                         graph.SmoothingMode = SmoothingMode.AntiAlias;
                         graph.InterpolationMode = InterpolationMode.HighQualityBicubic;
-                        SolidBrush whiteBrush = new(Color.White);
+                        using SolidBrush whiteBrush = new(Color.White);
                         // JPEG has no alpha channel, so transparent areas of PNG and GIF sources
                         // are filled with white rather than left to the encoder.
                         graph.FillRectangle(whiteBrush, 0, 0, bm.Width, bm.Height);
@@ -717,7 +717,7 @@ namespace ImageScannerDll
                     switch (isparams.CustomerID)
                     {
                         case "PY":
-                            if (prefix.StartsWith("MP")) found |= await DirectDesignLookupAndLoadAsync(sql, con, "L" + prefix + "%", "Design  PY/L", strPictureName, PictureNo, true);
+                            if (prefix.StartsWith("MP")) found |= await DirectDesignLookupAndLoadAsync(sql, con, "L" + prefix, "Design  PY/L", strPictureName, PictureNo, true);
                             break;
                         case "HMK":
                             // For customer HMK, a PV1 prefix is also tried with those three
@@ -954,7 +954,7 @@ namespace ImageScannerDll
                             case "DCG":
                                 // For customer DCG, a name ending "-2" is retried as picture 1 on
                                 // the name without the suffix. On a match, the file is renamed to
-                                // use "#1".
+                                // use "#1", unless a file of that name already exists.
                                 if (fname.Length <= 3) continue;
 
                                 endname = fname.Substring(fname.Length - 2, 2);
@@ -967,7 +967,8 @@ namespace ImageScannerDll
                                     // The rename reuses the stripped name and the original
                                     // extension. For example, "ABC-2.jpg" becomes "ABC#1.jpg".
                                     string newFileName = Path.Combine(ff.DirectoryName, prefixname + "#1" + ff.Extension);
-                                    File.Move(ff.FullName, newFileName);
+                                    if (File.Exists(newFileName)) logger.Warn("Not renamed, file exists - " + newFileName);
+                                    else File.Move(ff.FullName, newFileName);
                                 }
 
                                 break;
@@ -1083,7 +1084,7 @@ namespace ImageScannerDll
                 ShellProperty<string> originalComment = file.Properties.GetProperty<string>(SystemProperties.System.Comment);
                 logger.Trace("Current Comment: " + (originalComment.Value ?? "None"));
 
-                ShellPropertyWriter write = file.Properties.GetPropertyWriter();
+                using ShellPropertyWriter write = file.Properties.GetPropertyWriter();
                 write.WriteProperty(SystemProperties.System.Comment, hash);
                 write.Close();
                 return true;

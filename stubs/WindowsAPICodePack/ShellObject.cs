@@ -94,7 +94,7 @@ namespace Microsoft.WindowsAPICodePack.Shell.PropertySystem
         }
     }
 
-    public class ShellPropertyWriter
+    public class ShellPropertyWriter : IDisposable
     {
         private readonly string path;
 
@@ -116,5 +116,7 @@ namespace Microsoft.WindowsAPICodePack.Shell.PropertySystem
         public void Close()
         {
         }
+
+        public void Dispose() => Close();
     }
 }
