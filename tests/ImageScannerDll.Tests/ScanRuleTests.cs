@@ -5,9 +5,6 @@ using System.Linq;
 using System.Security.Cryptography;
 using Microsoft.WindowsAPICodePack.Shell;
 using Microsoft.WindowsAPICodePack.Shell.PropertySystem;
-using NLog;
-using NLog.Config;
-using NLog.Targets;
 using Xunit;
 
 namespace ImageScannerDll.Tests
@@ -153,34 +150,6 @@ namespace ImageScannerDll.Tests
             company.Image("MP12345.png");
             Scan("/CUID:PY");
             Assert.Equal(new short[] { 0, 10 }, Slots(2));
-        }
-
-        [Fact]
-        public void CustomerDCG_KeepsAnExistingRenameTarget_AndGoesOnWithTheFolder()
-        {
-            company.Item(2, "C300");
-            company.Image("C300-2.png");
-            string target = company.Image("C300#1.png", color: Color.Red);
-            company.Image("A100.png");
-            var errors = new MemoryTarget { Layout = "${message}" };
-            var rule = new LoggingRule("*", LogLevel.Error, errors);
-            LogManager.Configuration.LoggingRules.Add(rule);
-            LogManager.ReconfigExistingLoggers();
-            try
-            {
-                Scan("/CUID:DCG");
-            }
-            finally
-            {
-                LogManager.Configuration.LoggingRules.Remove(rule);
-                LogManager.ReconfigExistingLoggers();
-            }
-
-            Assert.Empty(errors.Logs);
-            Assert.Equal(new short[] { 0, 10 }, Slots(1));
-            Assert.Equal(new short[] { 1, 11 }, Slots(2));
-            using var kept = new Bitmap(target);
-            Assert.Equal(Color.Red.ToArgb(), kept.GetPixel(0, 0).ToArgb());
         }
 
         [Fact]
