@@ -104,7 +104,7 @@ class TdsWriter
         }
     }
 
-    static byte IntSize(Kind kind) => kind switch { Kind.Int1 => 1, Kind.Int2 => 2, Kind.Int4 => 4, _ => 8 };
+    static byte IntSize(Kind kind) => kind switch { Kind.Bit or Kind.Int1 => 1, Kind.Int2 => 2, Kind.Int4 => 4, _ => 8 };
 
     public void Row(ResultSet set, object[] row)
     {
@@ -138,7 +138,7 @@ class TdsWriter
                     break;
                 default:
                     long n = Convert.ToInt64(v, CultureInfo.InvariantCulture);
-                    byte size = kind == Kind.Bit ? (byte)1 : IntSize(kind);
+                    byte size = IntSize(kind);
                     w.Write(size);
                     w.Write(BitConverter.GetBytes(n), 0, size);
                     break;
