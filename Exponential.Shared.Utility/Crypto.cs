@@ -27,17 +27,17 @@ namespace Exponential.Shared.Utility {
             return encryptedValue;
         }
 
-        private static void Encrypt(ref string plainText, ref string cipherText, string keyValue) {
-            bool Encrypting = false;
+        private static void Encrypt(ref string cipherText, ref string plainText, string keyValue) {
+            bool Decrypting = false;
             string InputString = "";
-            if (!String.IsNullOrWhiteSpace(plainText)) {
-                Encrypting = true;
-                InputString = plainText;
-            } else {
+            if (!String.IsNullOrWhiteSpace(cipherText)) {
+                Decrypting = true;
                 InputString = cipherText;
+            } else {
+                InputString = plainText;
             }
 
-            char Carry = (char)Convert.ToInt32((byte)'J');
+            char Carry = 'J';
 
             int KeyIndex = 1;
             int KeyLength = keyValue.Length;
@@ -47,13 +47,13 @@ namespace Exponential.Shared.Utility {
             string OutputText = "";
 
             for (int Index = 1; Index <= InputString.Length; Index++) {
-                char theChar = (char)InputChars[Index - 1];
+                char theChar = InputChars[Index - 1];
                 char Output = (char)(theChar ^ theKey[KeyIndex - 1] ^ Carry ^ (Convert.ToInt32(Index / 6d) % 255));
                 OutputText += Output;
-                if (Encrypting) {
-                    Carry = (char)theChar;
+                if (Decrypting) {
+                    Carry = theChar;
                 } else {
-                    Carry = (char)Output;
+                    Carry = Output;
                 }
 
                 KeyIndex++;
@@ -63,10 +63,10 @@ namespace Exponential.Shared.Utility {
                 }
             }
 
-            if (Encrypting) {
-                cipherText = OutputText;
-            } else {
+            if (Decrypting) {
                 plainText = OutputText;
+            } else {
+                cipherText = OutputText;
             }
         }
     }
