@@ -110,13 +110,13 @@ namespace CardManager.AppSetting
                 // adds an empty CMCompany element to the document. It does not set blnChanged, so
                 // the empty element is only written when something else marks the document
                 // changed.
-                XmlElement RootNode = xmlDoc.CreateElement("CMCompany");
+                XmlElement newCompanyNode = xmlDoc.CreateElement("CMCompany");
                 XmlAttribute NodeCompany = xmlDoc.CreateAttribute("Company");
                 NodeCompany.Value = Company;
-                RootNode.Attributes?.Append(NodeCompany);
-                docNode.AppendChild(RootNode);
+                newCompanyNode.Attributes?.Append(NodeCompany);
+                docNode.AppendChild(newCompanyNode);
                 if (EnableLogging) logger.Trace("Find Company Node New Company=" + Company);
-                return RootNode;
+                return newCompanyNode;
             }
             catch (Exception e)
             {
@@ -173,8 +173,7 @@ namespace CardManager.AppSetting
             XmlElement conNode = xmlDoc.CreateElement("Connection");
             XmlAttribute NodeConnectionName = xmlDoc.CreateAttribute("ID");
             NodeConnectionName.Value = ConnectionName;
-            var attributes = conNode.Attributes;
-            attributes?.Append(NodeConnectionName);
+            conNode.Attributes?.Append(NodeConnectionName);
             return conNode;
         }
 
