@@ -40,23 +40,21 @@ namespace ImageScannerDll
         public ArtworkScanner(isparameters isparams)
         {
             _isparams = isparams;
-            var w = new CMConnection
+            var cmConnection = new CMConnection
             {
                 UpdateAppSettingsFromRegistry = false,
                 AllowAppSettings = true,
                 AllowRegistry = true
             };
-            w.LoadConnection(isparams.CompanyLetter);
-            _DSN = w.BuilddotNet();
+            cmConnection.LoadConnection(isparams.CompanyLetter);
+            _DSN = cmConnection.BuilddotNet();
             _ImagePath = isparams.ScanFolder;
             //Initialize the image decoders for saving image 
             ImgEncoder = GetEncoder(ImageFormat.Jpeg);
-            var myEncoder = Encoder.Quality;
             myEncoderParameters = new EncoderParameters(1);
             // The quality value is passed as a long because the JPEG quality parameter expects a
             // 64-bit value.
-            var myEncoderParameter = new EncoderParameter(myEncoder, (long)isparams.Quality);
-            myEncoderParameters.Param[0] = myEncoderParameter;
+            myEncoderParameters.Param[0] = new EncoderParameter(Encoder.Quality, (long)isparams.Quality);
         }
 
         private static ImageCodecInfo GetEncoder(ImageFormat format)
@@ -138,8 +136,7 @@ namespace ImageScannerDll
                     // the ARTWORK value for a match.
                     name = name.Substring(0, name.Length - f.Extension.Length);
                     logger.Info("Checking File - " + name);
-                    var prefix = name;
-                    await ReadArtworkAsync(prefix, f.FullName);
+                    await ReadArtworkAsync(name, f.FullName);
                 }
             }
             catch (Exception ex)
@@ -156,14 +153,14 @@ namespace ImageScannerDll
         {
             try
             {
-                using (var DSN = new SqlConnection(_DSN))
+                using (var con = new SqlConnection(_DSN))
                 {
-                    await DSN.OpenAsync();
+                    await con.OpenAsync();
                     var uid = 0;
                     var FileDate = DateTime.Now;
                     var sql =
                         @"SELECT UID, [FILEDATE] FROM dbo.ARTWORK WHERE ARTWORK = @Artwork";
-                    using (var comm = new SqlCommand(sql, DSN))
+                    using (var comm = new SqlCommand(sql, con))
                     {
                         comm.CommandTimeout = TIMEOUT;
                         comm.Parameters.AddWithValue("@Artwork", prefix);
@@ -203,7 +200,6 @@ namespace ImageScannerDll
 
                 logger.Trace(string.Format("LoadImage {0} {1}", Artwork, uid));
                 var modDate = FI.LastWriteTime;
-                var timestamp = filedate;
 
 
                 var LX = _isparams.LargeWidth;
@@ -217,11 +213,11 @@ namespace ImageScannerDll
                     return;
                 }
 
-                var ts = modDate.Subtract(timestamp);
+                var ts = modDate.Subtract(filedate);
                 // 3605 seconds is one hour plus a 5 second margin.
-                if (ts.TotalSeconds > 3605 || (timestamp.Year < 1990))
+                if (ts.TotalSeconds > 3605 || (filedate.Year < 1990))
                 {
-                    logger.Warn(string.Format("Updating Image {0} {1} {2} {3} {4}", Artwork, uid, timestamp, modDate,
+                    logger.Warn(string.Format("Updating Image {0} {1} {2} {3} {4}", Artwork, uid, filedate, modDate,
                         ts.TotalSeconds));
                     await CreateImageAsync(strPictureName, LX, uid, modDate);
                 }
@@ -247,11 +243,11 @@ namespace ImageScannerDll
                     // and are never enlarged.
                     if (image.Width < image.Height)
                     {
-                        var temp = image.Width;
-                        if (temp > LX)
+                        var orgWidth = image.Width;
+                        if (orgWidth > LX)
                         {
                             width = LX;
-                            height = (int)(image.Height * ((double)LX / temp));
+                            height = (int)(image.Height * ((double)LX / orgWidth));
                         }
                         else
                         {
@@ -262,11 +258,11 @@ namespace ImageScannerDll
                     else
                     {
                         // Landscape and square images use the height as the shorter side.
-                        var temp = image.Height;
-                        if (temp > LX)
+                        var orgHeight = image.Height;
+                        if (orgHeight > LX)
                         {
                             height = LX;
-                            width = (int)(image.Width * ((double)LX / temp));
+                            width = (int)(image.Width * ((double)LX / orgHeight));
                         }
                         else
                         {
@@ -310,13 +306,13 @@ namespace ImageScannerDll
 
             try
             {
-                using (var DSN = new SqlConnection(_DSN))
+                using (var con = new SqlConnection(_DSN))
                 {
-                    await DSN.OpenAsync();
+                    await con.OpenAsync();
                     using (var comm =
                            new SqlCommand(
                                @"UPDATE dbo.ARTWORK set [IMAGE] = @Picture, [FILEDATE] = @ImageDate, [FILENAME] = @Filename where UID = @uid",
-                               DSN))
+                               con))
                     {
                         comm.CommandTimeout = TIMEOUT;
                         comm.Parameters.AddWithValue("@uid", uid);

@@ -23,15 +23,15 @@ namespace ImageScannerDll
         {
             isparams = _isparams;
 
-            var w = new CMConnection
+            var cmConnection = new CMConnection
             {
                 UpdateAppSettingsFromRegistry = false,
                 AllowAppSettings = true,
                 AllowRegistry = true
             };
-            w.LoadConnection(isparams.CompanyLetter);
-            w.LoadImagesPath(isparams.CompanyLetter);
-            _DSN = w.BuilddotNet();
+            cmConnection.LoadConnection(isparams.CompanyLetter);
+            cmConnection.LoadImagesPath(isparams.CompanyLetter);
+            _DSN = cmConnection.BuilddotNet();
         }
 
         public async Task runAsync()
@@ -41,22 +41,22 @@ namespace ImageScannerDll
                 // Only the first character of PictureNumber is kept as the number prefix. An empty
                 // value throws here and is logged as fatal.
                 isparams.PictureNumber = isparams.PictureNumber.Substring(0, 1);
-                using (var DSN = new SqlConnection(_DSN))
+                using (var con = new SqlConnection(_DSN))
                 {
-                    DSN.Open();
+                    con.Open();
                     using (
                         var comm =
                             new SqlCommand(
                                 @"SELECT s.Season, s.Design, s.UID, p.PictureID, p.Picture, p.FileDate FROM dbo.STCKHEAD s INNER JOIN dbo.STCKPICT p on s.UID = p.uid order by s.uid, p.pictureID",
-                                DSN))
+                                con))
                     {
                         comm.CommandTimeout = TIMEOUT;
                         // Rows arrive ordered by stock UID and then picture ID.
                         var dr = await comm.ExecuteReaderAsync();
                         while (dr.Read())
                         {
-                            var Artwork = dr.GetString(1); //Artwork
-                            var pr = dr.GetInt16(3);
+                            var Design = dr.GetString(1);
+                            var pictureID = dr.GetInt16(3);
                             var FileDate = dr.GetDateTime(5);
                             // Retrieve the picture bytes from field 4.
 
@@ -65,7 +65,7 @@ namespace ImageScannerDll
                             dr.GetBytes(4, 0L, destbuf, 0,
                                 (int)iSize);
 
-                            var picturenumber = pr;
+                            var picturenumber = pictureID;
                             // Picture IDs 10 to 19 map onto the same slots as 0 to 9, so 12
                             // becomes 2. Only IDs below 10 get the "L" suffix.
                             if (picturenumber >= 10) picturenumber -= 10;
@@ -79,11 +79,11 @@ namespace ImageScannerDll
                                     : "";
 
 
-                            var PictureAdd = isparams.ExtractImagesAll && pr < 10 ? "L" : ""; // large image
+                            var PictureAdd = isparams.ExtractImagesAll && pictureID < 10 ? "L" : ""; // large image
                             // Negative IDs and IDs of 20 or more are skipped.
                             if (picturenumber >= 0 && picturenumber <= 9)
                             {
-                                var FileName = Artwork + photoid + PictureAdd + ".jpg";
+                                var FileName = Design + photoid + PictureAdd + ".jpg";
                                 logger.Trace("Image Extracting Run " + FileName);
 
                                 FileName = Path.Combine(isparams.ScanFolder, FileName);

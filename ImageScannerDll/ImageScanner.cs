@@ -1,5 +1,4 @@
 using System;
-using ImageScannerDll;
 using NLog;
 
 namespace ImageScannerDll
@@ -34,9 +33,7 @@ namespace ImageScannerDll
         public string cmwebprefix { 
             get 
             { 
-                bool useMW = (cmwebintegrated);
-                string MW = (useMW) ? "CMWEB" : "";
-                return MW;
+                return cmwebintegrated ? "CMWEB" : "";
             } 
         }
         public string ParticipantCode = "";
@@ -358,11 +355,11 @@ namespace ImageScannerDll
                         break;
                     case "/FORCENUMBER":
                         if (psplit.Length > 1)
-                            forcenumber = (psplit[1].ToUpper()=="Y") ? true : false;
+                            forcenumber = psplit[1].ToUpper() == "Y";
                         break;
                     case "/FORCEUPDATE":
                         if (psplit.Length > 1)
-                            forceupdate = (psplit[1].ToUpper() == "Y") ? true : false;
+                            forceupdate = psplit[1].ToUpper() == "Y";
                         break;
 
                     case "/X":

@@ -42,23 +42,21 @@ namespace ImageScannerDll
             // startWithPictureNumber and ProcessFolderAsync.
             _PictureNumberA = isparams.PictureNumber.ToCharArray();
 
-            CMConnection bnet = new() { UpdateAppSettingsFromRegistry = false, AllowAppSettings = true, AllowRegistry = true };
-            bnet.LoadConnection(isparams.CompanyLetter);
-            _DSN = bnet.BuilddotNet();
+            CMConnection cmConnection = new() { UpdateAppSettingsFromRegistry = false, AllowAppSettings = true, AllowRegistry = true };
+            cmConnection.LoadConnection(isparams.CompanyLetter);
+            _DSN = cmConnection.BuilddotNet();
 
-            bnet.LoadImagesPath(isparams.CompanyLetter);
+            cmConnection.LoadImagesPath(isparams.CompanyLetter);
             // An empty string means relative IMAGFILE values are combined with an empty root in
             // LoadImagesAsync.
-            _ImagePath = bnet.ImagePath ?? "";
+            _ImagePath = cmConnection.ImagePath ?? "";
 
             // Every generated picture is JPEG-encoded with this codec and the single quality
             // parameter below, whatever the source format.
             ImgEncoder = GetEncoder(ImageFormat.Jpeg);
-            Encoder myEncoder = Encoder.Quality;
             myEncoderParameters = new EncoderParameters(1);
 
-            var myEncoderParameter = new EncoderParameter(myEncoder, (long)isparams.Quality);
-            myEncoderParameters.Param[0] = myEncoderParameter;
+            myEncoderParameters.Param[0] = new EncoderParameter(Encoder.Quality, (long)isparams.Quality);
         }
 
         /// <summary>
@@ -542,7 +540,7 @@ namespace ImageScannerDll
             return ImageCodecInfo.GetImageDecoders().FirstOrDefault(codec => codec.FormatID == format.Guid);
         }
 
-        private static HashAlgorithm GetHashAlgotithm(string HashAlgorithmName)
+        private static HashAlgorithm GetHashAlgorithm(string HashAlgorithmName)
         {
             switch (HashAlgorithmName.ToUpperInvariant())
             {
@@ -564,7 +562,7 @@ namespace ImageScannerDll
 
         private static byte[] Hash(byte[] Source, string HashAlgorithmName)
         {
-            return GetHashAlgotithm(HashAlgorithmName).ComputeHash(Source);
+            return GetHashAlgorithm(HashAlgorithmName).ComputeHash(Source);
         }
 
         /// <summary>

@@ -28,8 +28,8 @@ namespace ImageScannerDll
             }
             else if (parameters.ExtractImages)
             {
-                var extracter = new ImageExtract(parameters);
-                await extracter.runAsync();
+                var extractor = new ImageExtract(parameters);
+                await extractor.runAsync();
             }
             else
             {
