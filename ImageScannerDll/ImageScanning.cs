@@ -901,7 +901,7 @@ namespace ImageScannerDll
                     if (prefixname.ToUpper().EndsWith("_IMG") && isparams.CustomerID == "PC") prefixname = prefixname.Substring(0, prefixname.Length - 4);
                     if (prefixname.ToUpper().EndsWith("_")) prefixname = prefixname.Substring(0, prefixname.Length - 1);
 
-                    int idesignnumber = 0;
+                    int pictureNo = 0;
                     string endname;
                     // In forced mode the name must end in a marker character plus a digit from 1
                     // to 9, stored as 0 to 8. For example, with "#" as a marker, "ABC12#3" gives
@@ -913,8 +913,8 @@ namespace ImageScannerDll
                         if (fname.Length <= 3) continue;
 
                         endname = fname.Substring(fname.Length - 2, 2);
-                        if (!startWithPictureNumber(endname) || !int.TryParse(endname.Substring(endname.Length - 1, 1), out idesignnumber) || idesignnumber < 1 || idesignnumber > 9) continue;
-                        idesignnumber--;
+                        if (!startWithPictureNumber(endname) || !int.TryParse(endname.Substring(endname.Length - 1, 1), out pictureNo) || pictureNo < 1 || pictureNo > 9) continue;
+                        pictureNo--;
                         prefixname = fname.Substring(0, fname.Length - 2);
                     }
                     else
@@ -924,29 +924,29 @@ namespace ImageScannerDll
                             endname = fname.Substring(fname.Length - 2, 2);
                             if (startWithPictureNumber(endname))
                             {
-                                if (int.TryParse(endname.Substring(endname.Length - 1, 1), out idesignnumber))
+                                if (int.TryParse(endname.Substring(endname.Length - 1, 1), out pictureNo))
                                 {
                                     // Without forcing, the digit is used as it stands (0 to 9, not
                                     // decremented). For example, "ABC12#3" gives picture 3. Names
                                     // with no marker suffix keep the whole name and picture 0.
-                                    if (idesignnumber >= 0 && idesignnumber <= 9) prefixname = fname.Substring(0, fname.Length - 2);
-                                    else idesignnumber = 0;
+                                    if (pictureNo >= 0 && pictureNo <= 9) prefixname = fname.Substring(0, fname.Length - 2);
+                                    else pictureNo = 0;
                                 }
-                                else idesignnumber = 0;
+                                else pictureNo = 0;
                             }
                         }
                     }
 
                     // The customer fallbacks below run only when no standard rule matched the
                     // name.
-                    if (!await ReadDesignAsync(prefixname, ff.FullName, idesignnumber))
+                    if (!await ReadDesignAsync(prefixname, ff.FullName, pictureNo))
                     {
                         switch (isparams.CustomerID)
                         {
                             case "PNG":
                                 prefixname = "W" + prefixname;
 
-                                await ReadDesignAsync(prefixname, ff.FullName, idesignnumber);
+                                await ReadDesignAsync(prefixname, ff.FullName, pictureNo);
 
                                 break;
                             case "DCG":
@@ -958,8 +958,8 @@ namespace ImageScannerDll
                                 endname = fname.Substring(fname.Length - 2, 2);
                                 if (endname != "-2") continue;
                                 prefixname = fname.Substring(0, fname.Length - 2);
-                                idesignnumber = 1;
-                                if (await ReadDesignAsync(prefixname, ff.FullName, idesignnumber))
+                                pictureNo = 1;
+                                if (await ReadDesignAsync(prefixname, ff.FullName, pictureNo))
                                 {
                                     if (ff.DirectoryName == null) continue;
                                     // The rename reuses the stripped name and the original
@@ -976,9 +976,9 @@ namespace ImageScannerDll
                                 endname = fname.Substring(fname.Length - 2, 2);
                                 if (endname != "-3") continue;
                                 prefixname = fname.Substring(0, fname.Length - 2);
-                                idesignnumber = 2;
+                                pictureNo = 2;
 
-                                await ReadDesignAsync(prefixname, ff.FullName, idesignnumber);
+                                await ReadDesignAsync(prefixname, ff.FullName, pictureNo);
 
                                 break;
                             case "PAL":
@@ -990,24 +990,24 @@ namespace ImageScannerDll
                                 if (endname == "_1")
                                 {
                                     prefixname = fname.Substring(0, fname.Length - 2);
-                                    idesignnumber = 0;
+                                    pictureNo = 0;
 
-                                    await ReadDesignAsync(prefixname, ff.FullName, idesignnumber);
+                                    await ReadDesignAsync(prefixname, ff.FullName, pictureNo);
                                 }
 
                                 if (endname == "_2")
                                 {
                                     prefixname = fname.Substring(0, fname.Length - 2);
-                                    idesignnumber = 1;
+                                    pictureNo = 1;
 
-                                    await ReadDesignAsync(prefixname, ff.FullName, idesignnumber);
+                                    await ReadDesignAsync(prefixname, ff.FullName, pictureNo);
                                 }
 
                                 if (endname != "_3") continue;
                                 prefixname = fname.Substring(0, fname.Length - 2);
-                                idesignnumber = 2;
+                                pictureNo = 2;
 
-                                await ReadDesignAsync(prefixname, ff.FullName, idesignnumber);
+                                await ReadDesignAsync(prefixname, ff.FullName, pictureNo);
 
                                 break;
                             case "TPS":
@@ -1017,23 +1017,23 @@ namespace ImageScannerDll
                                 if (fname.Length > 3 && fname.EndsWith("_1"))
                                 {
                                     prefixname = fname.Substring(0, fname.Length - 2);
-                                    idesignnumber = 0;
+                                    pictureNo = 0;
 
-                                    await ReadDesignAsync(prefixname, ff.FullName, idesignnumber);
+                                    await ReadDesignAsync(prefixname, ff.FullName, pictureNo);
                                 }
                                 if (fname.Contains(" "))
                                 {
                                     prefixname = fname.Replace(" ", "");
-                                    idesignnumber = 0;
+                                    pictureNo = 0;
 
-                                    await ReadDesignAsync(prefixname, ff.FullName, idesignnumber);
+                                    await ReadDesignAsync(prefixname, ff.FullName, pictureNo);
                                 }
                                 if (fname.EndsWith("_LR") || fname.EndsWith("-LR") || fname.EndsWith("_HR"))
                                 {
                                     prefixname = fname.Substring(0, fname.Length - 3);
-                                    idesignnumber = 0;
+                                    pictureNo = 0;
 
-                                    await ReadDesignAsync(prefixname, ff.FullName, idesignnumber);
+                                    await ReadDesignAsync(prefixname, ff.FullName, pictureNo);
                                 }
                                 break;
                         }
